@@ -20,7 +20,7 @@ internal sealed class PanelWindow : Form {
     /// <summary>
     /// Start URL. It must pass IsPanel, otherwise NavigationStarting would cancel it.
     /// </summary>
-    private const string Home = "https://192.168.1.20:18443/";
+    private static readonly string Home = System.Configuration.ConfigurationManager.AppSettings["Panel"];
     private readonly WebView2 web = new WebView2();
     private readonly ToolStripLabel status = new ToolStripLabel("Łączenie z panelem…");
     private readonly Panel error = new Panel();
@@ -36,7 +36,7 @@ internal sealed class PanelWindow : Form {
     /// Scheme, host and port must all match exactly; the path and query are not checked. A relative
     /// or unparsable URL fails TryCreate and counts as outside the panel.
     /// </summary>
-    private static bool IsPanel(string url){Uri u;return Uri.TryCreate(url,UriKind.Absolute,out u)&&u.Scheme=="https"&&u.Host=="192.168.1.20"&&u.Port==18443;}
+    private static bool IsPanel(string url){Uri u;return Uri.TryCreate(url,UriKind.Absolute,out u)&&u.Scheme==new Uri(Home).Scheme&&u.Host==new Uri(Home).Host&&u.Port==new Uri(Home).Port;}
     private readonly System.Windows.Forms.Timer updateTimer = new System.Windows.Forms.Timer();
     /// <summary>
     /// checkingUpdate stops overlapping checks from Shown, the timer and retry. updating is set
@@ -65,6 +65,7 @@ internal sealed class PanelWindow : Form {
         // example after a missing-runtime error.
         retry.Click+=async (_,__)=>{if(updateRequired){await CheckUpdates();}else if(web.CoreWebView2!=null){NavigateHome();}else{Initialize();}};
         error.Controls.Add(errorText);error.Controls.Add(retry);Controls.Add(error);
+        StatusStrip bar=new StatusStrip();bar.Items.Add(status);Controls.Add(bar);
         updateTimer.Interval=60000;
         updateTimer.Tick+=async (_,__)=>{await CheckUpdates();};
         // The browser is created only when the first check reports nothing pending. If an update
@@ -206,7 +207,7 @@ internal sealed class PanelWindow : Form {
             // the checkbox once, after the form's submit button. The initial checked value is
             // fixed when the script is registered. Only trusted change events post a message.
             await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(@"
-                (()=>{if(location.origin!=='https://192.168.1.20:18443'||location.pathname!=='/login')return;
+                (()=>{if(location.origin!=='"+new Uri(Home).GetLeftPart(UriPartial.Authority)+@"'||location.pathname!=='/login')return;
                 const add=()=>{const form=document.querySelector('form[action=""/login""]');if(!form||document.getElementById('desktopRememberLogin'))return;
                 const submit=form.querySelector('button[type=""submit""],button:not([type]),input[type=""submit""]');if(!submit)return;
                 const label=document.createElement('label');label.style.cssText='display:flex;align-items:center;gap:9px;margin:16px 0 0;font-size:14px;font-weight:400;line-height:1.45;cursor:pointer';

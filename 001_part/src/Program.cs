@@ -15,9 +15,9 @@ internal static class Program
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
     bool created;
-    // The Local\ prefix scopes the name to the current session, and the SID gives each user their
-    // own copy.
-    using (Mutex singleInstance = new Mutex(true, @"Local\PanelFirmowy-" + WindowsIdentity.GetCurrent().User.Value, out created))
+    // The Local\ prefix scopes the name to the current session, and the SID (the user name on
+    // Mono, which has none) gives each user their own copy.
+    using (Mutex singleInstance = new Mutex(true, @"Local\PanelFirmowy-" + (Type.GetType("Mono.Runtime") == null ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName), out created))
     {
       if (!created)
       {

@@ -36,7 +36,7 @@ sealed class Release
 
 static class UpdateProtocol
 {
-    public const string Base = "https://192.168.1.20:18443/desktop/releases/";
+    public static readonly string Base = System.Configuration.ConfigurationManager.AppSettings["Panel"] + "desktop/releases/";
     /// <summary>
     /// Exact flat names a package must contain once each; Apply backs up and replaces them in this
     /// order.
@@ -271,8 +271,9 @@ static class Updater
             // app.
             UpdateProtocol.CheckPackage(release, Path.Combine(temp, "update.zip"));
             WaitForParent(pid, exe);
-            // The mutex name includes the user's SID; an abandoned mutex counts as owned.
-            using (var mutex = new Mutex(false, @"Local\PanelFirmowy-" + WindowsIdentity.GetCurrent().User.Value))
+            // The mutex name includes the user's SID (the user name on Mono, which has none); an
+            // abandoned mutex counts as owned.
+            using (var mutex = new Mutex(false, @"Local\PanelFirmowy-" + (Type.GetType("Mono.Runtime") == null ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName)))
             {
                 bool locked;
                 try { locked = mutex.WaitOne(30000); }
