@@ -83,11 +83,12 @@ internal sealed class SetupForm : Form
 
     /// <summary>
     /// Uses late-bound calls to the WScript.Shell COM object, so no interop assembly is referenced;
-    /// Save writes the .lnk file, overwriting any existing one at that path.
+    /// Save writes the .lnk file, overwriting any existing one at that path. Where there is no COM
+    /// (Mono), the stand-in WScript.Shell compiled into the installer takes the same calls.
     /// </summary>
     private void Shortcut(string file, string target, string working)
     {
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type shellType = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(shellType);
         object link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { file });
         Type t = link.GetType();
@@ -97,8 +98,8 @@ internal sealed class SetupForm : Form
         t.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { target + ",0" });
         t.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
         // Releases both COM objects at once instead of waiting for finalization.
-        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
-        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(link)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(shell)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
     }
 
     private void Install(object sender, EventArgs args)
