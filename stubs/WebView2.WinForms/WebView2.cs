@@ -16,19 +16,9 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly LinkLabel page = new LinkLabel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
+        private LinkLabel page = new LinkLabel();
 
-        public WebView2()
-        {
-            Controls.Add(page);
-            // A link with target="_blank" asks for a new window; any other is a user's navigation.
-            page.LinkClicked += (s, e) =>
-            {
-                var (href, blank) = ((string, bool))e.Link.LinkData;
-                var uri = new Uri(CoreWebView2.Source, WebUtility.HtmlDecode(href));
-                if (blank) CoreWebView2.OpenWindow(uri); else CoreWebView2.Go(uri, true);
-            };
-        }
+        public WebView2() => Controls.Add(page);
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
@@ -60,9 +50,22 @@ namespace Microsoft.Web.WebView2.WinForms
                 else if (m.Groups[3].Success) { if (Regex.IsMatch(m.Groups[3].Value, @"^(br|/p|/div|/h\d|/li|/form|/title|/tr)$", RegexOptions.IgnoreCase)) text.Append('\n'); }
                 else text.Append(WebUtility.HtmlDecode(Regex.Replace(m.Value, @"\s+", " ")));
             }
-            page.Text = text.ToString();
-            page.Links.Clear();
-            links.ForEach(link => page.Links.Add(link));
+            // A new label for each page: Mono's LinkLabel keeps the index of the focused link when
+            // its links change, and throws on the next click.
+            var next = new LinkLabel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White, Text = text.ToString() };
+            next.Links.Clear();
+            links.ForEach(link => next.Links.Add(link));
+            // A link with target="_blank" asks for a new window; any other is a user's navigation.
+            next.LinkClicked += (s, e) =>
+            {
+                var (href, blank) = ((string, bool))e.Link.LinkData;
+                var target = new Uri(CoreWebView2.Source, WebUtility.HtmlDecode(href));
+                if (blank) CoreWebView2.OpenWindow(target); else CoreWebView2.Go(target, true);
+            };
+            Controls.Add(next);
+            Controls.Remove(page);
+            page.Dispose();
+            page = next;
         }
     }
 }
