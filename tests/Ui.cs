@@ -1,5 +1,5 @@
 /*
- * What the tests share: a fresh data, desktop and shell for each test, the panel stand-in server,
+ * What the tests share: a fresh data folder and desktop for each test, the panel stand-in server,
  * and a runner that shows the programs' forms and answers their dialogs.
  */
 using System;
