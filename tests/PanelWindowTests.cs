@@ -33,10 +33,11 @@ public class PanelWindowTests : Isolated
     {
         (string, Form) seen = (null, null);
         var label = Field<ToolStripLabel>(form, "status");
+        var web = Field<WebView2>(form, "web");
         Assert.True(Ui.Run(form, () =>
         {
             if (label.Text != "Połączono z NAS-em") return false;
-            var core = Field<WebView2>(form, "web").CoreWebView2;
+            var core = web.CoreWebView2;
             foreach (var (page, message) in posted)
             {
                 var args = new CoreWebView2WebMessageReceivedEventArgs();
@@ -44,7 +45,7 @@ public class PanelWindowTests : Isolated
                 typeof(CoreWebView2WebMessageReceivedEventArgs).GetField("Message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(args, message);
                 Field<EventHandler<CoreWebView2WebMessageReceivedEventArgs>>(core, "WebMessageReceived")(core, args);
             }
-            seen = (Field<WebView2>(form, "web").Controls[0].Text, label.Owner.FindForm());
+            seen = (web.Controls[0].Text, label.Owner.FindForm());
             return true;
         }));
         return seen;
