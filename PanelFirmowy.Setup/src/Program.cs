@@ -170,7 +170,7 @@ internal sealed class SetupForm : Form
             install.Text = "Uruchom aplikację";
             // Detaching Install means later clicks launch the app instead of reinstalling.
             install.Click -= Install;
-            install.Click += (dialogSender, dialogArgs) => { System.Diagnostics.Process.Start(exe); Close(); };
+            install.Click += (launchSender, launchArgs) => { System.Diagnostics.Process.Start(exe); Close(); };
             install.Enabled = true;
         }
         catch (Exception exception)

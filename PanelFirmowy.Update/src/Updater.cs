@@ -66,10 +66,9 @@ static class UpdateProtocol
             if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new IOException("Nieprawidłowy podpis aktualizacji.");
         }
         var r = serializer.Deserialize<Release>(Encoding.UTF8.GetString(payload));
-        Version app, sys;
         // appVersion must be three numeric parts and also names the package, so "2.4.1" requires
         // "PanelFirmowy-2.4.1.zip"; a null sha256 fails the hex test.
-        if (!Version.TryParse(r.appVersion, out app) || !Regex.IsMatch(r.appVersion, @"\A[0-9]+\.[0-9]+\.[0-9]+\z") || !Version.TryParse(r.systemVersion, out sys) || r.package != "PanelFirmowy-" + r.appVersion + ".zip" || !Regex.IsMatch(r.sha256 ?? "", @"\A[A-Fa-f0-9]{64}\z")) throw new IOException("Nieprawidłowy opis wydania.");
+        if (!Version.TryParse(r.appVersion, out _) || !Regex.IsMatch(r.appVersion, @"\A[0-9]+\.[0-9]+\.[0-9]+\z") || !Version.TryParse(r.systemVersion, out _) || r.package != "PanelFirmowy-" + r.appVersion + ".zip" || !Regex.IsMatch(r.sha256 ?? "", @"\A[A-Fa-f0-9]{64}\z")) throw new IOException("Nieprawidłowy opis wydania.");
         return r;
     }
 
@@ -145,7 +144,7 @@ static class UpdateProtocol
         var hadOld = new HashSet<string>();
         // Stays true unless rollback fails; in that case finally keeps the backup named in the
         // error.
-        bool keepStage = true;
+        bool removeStage = true;
         try
         {
             using (var archive = ZipFile.OpenRead(zip))
@@ -181,21 +180,21 @@ static class UpdateProtocol
                     else File.Delete(old);
                 }
             }
-            catch { keepStage = false; throw new IOException("Nie udało się przywrócić plików. Zachowano kopię: " + backup); }
+            catch { removeStage = false; throw new IOException("Nie udało się przywrócić plików. Zachowano kopię: " + backup); }
             throw;
         }
         finally
         {
-            if (keepStage)
+            if (removeStage)
             {
                 // Swapped files have already left stage; Directory.Delete needs both folders
                 // empty.
                 foreach (var f in Files)
                 {
-                    var q = Path.Combine(stage, f);
-                    if (File.Exists(q)) File.Delete(q);
-                    q = Path.Combine(backup, f);
-                    if (File.Exists(q)) File.Delete(q);
+                    var path = Path.Combine(stage, f);
+                    if (File.Exists(path)) File.Delete(path);
+                    path = Path.Combine(backup, f);
+                    if (File.Exists(path)) File.Delete(path);
                 }
                 Directory.Delete(backup);
                 Directory.Delete(stage);

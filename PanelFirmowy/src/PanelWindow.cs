@@ -132,7 +132,7 @@ internal sealed class PanelWindow : Form {
             // backslash, which would escape its closing quote.
             string target=AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string updater=Path.Combine(stage,"PanelFirmowy.Update.exe");
-            using (var archive=System.IO.Compression.ZipFile.OpenRead(Path.Combine(stage,"update.zip")))
+            using (var archive=ZipFile.OpenRead(Path.Combine(stage,"update.zip")))
             {
                 // GetEntry returns null when the entry is absent, so a package without the updater
                 // throws here and ends in the catch.
@@ -160,7 +160,7 @@ internal sealed class PanelWindow : Form {
             }
             // The arguments are the process id, the install folder and the stage folder, in that
             // order.
-            var psi=new System.Diagnostics.ProcessStartInfo(updater,$"{Process.GetCurrentProcess().Id} \"{target}\" \"{stage}\"");
+            var psi=new ProcessStartInfo(updater,$"{Process.GetCurrentProcess().Id} \"{target}\" \"{stage}\"");
             psi.UseShellExecute=false;
             // updating is set before Close, so any later call returns true at once.
             Process.Start(psi);updating=true;Close();
@@ -183,10 +183,10 @@ internal sealed class PanelWindow : Form {
     private async void Initialize() {
         try {
             if (web.CoreWebView2!=null){NavigateHome();return;}
-            string user=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PanelFirmowy","Profil");
+            string profile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PanelFirmowy","Profil");
             // A fixed user-data folder keeps cookies across runs, which the remember-login choice
             // depends on.
-            var environment=await CoreWebView2Environment.CreateAsync(null,user);
+            var environment=await CoreWebView2Environment.CreateAsync(null,profile);
             await web.EnsureCoreWebView2Async(environment);
             // The cookie policy is applied before the first navigation.
             SessionPolicy.Prepare(web.CoreWebView2.CookieManager,rememberLogin);
